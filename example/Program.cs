@@ -3,7 +3,6 @@
  * each query returns for a key, then releases the library.
  */
 using System;
-using NativeBridge;
 
 namespace NativeBridge.Example
 {

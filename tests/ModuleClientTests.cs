@@ -4,7 +4,6 @@
  */
 using System;
 using System.IO;
-using NativeBridge;
 using Xunit;
 
 namespace NativeBridge.Tests
