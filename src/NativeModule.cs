@@ -32,7 +32,7 @@ namespace NativeBridge
 		/// InitializeDelegate directly.
 		/// </summary>
 		[DllImport("kernel32.dll", EntryPoint = "GetProcAddress", CharSet = CharSet.Ansi)]
-		private static extern InitializeDelegate GD(IntPtr handle, string functionName);
+		private static extern InitializeDelegate GetProcAddress(IntPtr handle, string functionName);
 
 		[DllImport("kernel32.dll", CharSet = CharSet.Ansi)]
 		private static extern IntPtr LoadLibrary(string path);
@@ -120,7 +120,7 @@ namespace NativeBridge
 				
 				dllHandle = LoadLibrary(mclPath);
 				
-				InitializeDelegate d = GD(dllHandle, s);
+				InitializeDelegate d = GetProcAddress(dllHandle, s);
 				
 				// A fixed seed gives the same key on every run. The native call's result is XORed
 				// with that key to get the address of the export table.
