@@ -51,25 +51,25 @@ namespace NativeBridge
 			[FieldOffset(0*offsmlt)]
 			public int LicenseId = 0;
 			[FieldOffset(1*4*offsmlt)]
-			public FDelegate GetIntValue = null;
+			public IntQueryDelegate GetIntValue = null;
 			[FieldOffset(2*4*offsmlt)]
-			public HDelegate ReadString = null;
+			public ReadStringDelegate ReadString = null;
 			[FieldOffset(3*4*offsmlt)]
-			public FDelegate ConvertInt = null;
+			public IntQueryDelegate ConvertInt = null;
 			[FieldOffset(4*4*offsmlt)]
-			public EDelegate QueryStringE = null;
+			public StringQueryDelegate QueryStringE = null;
 			[FieldOffset(5*4*offsmlt)]
 			public int Reserved = 0;
 			[FieldOffset(6*4*offsmlt)]
-			public EDelegate QueryStringG = null;
+			public StringQueryDelegate QueryStringG = null;
 			[FieldOffset(7*4*offsmlt)]
-			public EDelegate QueryStringD = null;
+			public StringQueryDelegate QueryStringD = null;
 		}
 
-		private delegate int InitializeDelegate(int id, string appID);
-		private delegate int FDelegate(int e);
-		private delegate void HDelegate(StringBuilder b);
-		private delegate int EDelegate(string l);
+		private delegate int InitializeDelegate(int key, string appID);
+		private delegate int IntQueryDelegate(int e);
+		private delegate void ReadStringDelegate(StringBuilder b);
+		private delegate int StringQueryDelegate(string l);
 		
 		static NativeModule()
 		{
