@@ -25,7 +25,7 @@ namespace NativeBridge
 		/// Filled in by the constructor from native memory. Every query method calls through its
 		/// delegates, so those methods need a construction that succeeded.
 		/// </summary>
-		private ExportTable id = null;
+		private ExportTable table = null;
 
 		/// <summary>
 		/// Declared to return the delegate type, so the marshaller wraps the export's address as an
@@ -47,29 +47,29 @@ namespace NativeBridge
 		[StructLayout(LayoutKind.Explicit)]
 		private class ExportTable
 		{
-			private const int offsmlt = 1;
-			[FieldOffset(0*offsmlt)]
+			private const int offsetMultiplier = 1;
+			[FieldOffset(0*offsetMultiplier)]
 			public int LicenseId = 0;
-			[FieldOffset(1*4*offsmlt)]
+			[FieldOffset(1*4*offsetMultiplier)]
 			public IntQueryDelegate GetIntValue = null;
-			[FieldOffset(2*4*offsmlt)]
+			[FieldOffset(2*4*offsetMultiplier)]
 			public ReadStringDelegate ReadString = null;
-			[FieldOffset(3*4*offsmlt)]
+			[FieldOffset(3*4*offsetMultiplier)]
 			public IntQueryDelegate ConvertInt = null;
-			[FieldOffset(4*4*offsmlt)]
+			[FieldOffset(4*4*offsetMultiplier)]
 			public StringQueryDelegate QueryStringE = null;
-			[FieldOffset(5*4*offsmlt)]
+			[FieldOffset(5*4*offsetMultiplier)]
 			public int Reserved = 0;
-			[FieldOffset(6*4*offsmlt)]
+			[FieldOffset(6*4*offsetMultiplier)]
 			public StringQueryDelegate QueryStringG = null;
-			[FieldOffset(7*4*offsmlt)]
+			[FieldOffset(7*4*offsetMultiplier)]
 			public StringQueryDelegate QueryStringD = null;
 		}
 
 		private delegate int InitializeDelegate(int key, string appID);
-		private delegate int IntQueryDelegate(int e);
-		private delegate void ReadStringDelegate(StringBuilder b);
-		private delegate int StringQueryDelegate(string l);
+		private delegate int IntQueryDelegate(int number);
+		private delegate void ReadStringDelegate(StringBuilder buffer);
+		private delegate int StringQueryDelegate(string key);
 		
 		static NativeModule()
 		{
@@ -130,8 +130,8 @@ namespace NativeBridge
 				int rs = d(key, appID);
                 rs ^= key;
                 
-				id = new ExportTable();
-				Marshal.PtrToStructure(new IntPtr(rs), id);
+				table = new ExportTable();
+				Marshal.PtrToStructure(new IntPtr(rs), table);
 			}
 			catch
 			{
@@ -164,33 +164,33 @@ namespace NativeBridge
 		internal string GetLicenseText()
 		{
 			StringBuilder s = new StringBuilder(17);
-			id.ReadString(s);
+			table.ReadString(s);
 			return s.ToString();
 		}
 
-		internal int QueryValue(int e)
+		internal int QueryValue(int number)
 		{
-			return id.GetIntValue(e);
+			return table.GetIntValue(number);
 		}
 
-		internal int QueryLimit(int e)
+		internal int QueryLimit(int number)
 		{
-			return id.ConvertInt(e);
+			return table.ConvertInt(number);
 		}
 
-		internal int QueryKeyE(string l)
+		internal int QueryKeyE(string key)
 		{
-			return id.QueryStringE(l);
+			return table.QueryStringE(key);
 		}
 
-		internal int QueryKeyG(string l)
+		internal int QueryKeyG(string key)
 		{
-			return id.QueryStringG(l);
+			return table.QueryStringG(key);
 		}
 
-		internal int QueryKeyD(string l)
+		internal int QueryKeyD(string key)
 		{
-			return id.QueryStringD(l);
+			return table.QueryStringD(key);
 		}
 	}
 	
@@ -200,51 +200,51 @@ namespace NativeBridge
 	/// </summary>
 	public class ModuleClient
 	{
-		private NativeModule m = null;
+		private NativeModule module = null;
 		/// <summary>
 		/// The number given to Initialize, passed to both the value query and the limit query.
 		/// </summary>
-		private int e = 0;
+		private int number = 0;
 		
 		public void Initialize(string a, int e)
 		{
-			m = new NativeModule(a);
-			this.e = e;
+			module = new NativeModule(a);
+			number = e;
 		}
 
 		public void Release()
 		{
-			m.Dispose();
+			module.Dispose();
 		}
 
 		public string GetLicenseText()
 		{
-			return m.GetLicenseText();
+			return module.GetLicenseText();
 		}
 
 		public int GetValue()
 		{
-			return m.QueryValue(e);
+			return module.QueryValue(number);
 		}
 		
 		public int GetLimit()
 		{
-			return m.QueryLimit(e);
+			return module.QueryLimit(number);
 		}
 
 		public int QueryKeyE(string l)
 		{
-			return m.QueryKeyE(l);
+			return module.QueryKeyE(l);
 		}
 
 		public int QueryKeyG(string l)
 		{
-			return m.QueryKeyG(l);
+			return module.QueryKeyG(l);
 		}
 
 		public int QueryKeyD(string l)
 		{
-			return m.QueryKeyD(l);
+			return module.QueryKeyD(l);
 		}
 	}
 }
