@@ -7,7 +7,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 
 namespace NativeBridge
